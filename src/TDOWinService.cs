@@ -253,25 +253,31 @@ internal class TDOWinService : ServiceBase
             // Query to get the PIDs of active java processes that reference orson, or are ignite.
             string query = "SELECT ProcessId FROM Win32_Process WHERE Name = 'java.exe' AND CommandLine LIKE '%orson%'"
                 + " OR CommandLine LIKE '%org.apache.ignite.startup.cmdline.CommandLineStartup%'";
-            // This part runs the query, and converts the retrieved PIDs to a list of Process
-            List<Process> _tdoProcesses = null;
+            // This part runs the query, and converts the retrieved PIDs to a list
+            List<int> _tdoProcesses = null;
             using (ManagementObjectCollection objects = new ManagementObjectSearcher(query).Get())
             {
                 // Win32_Process reports ProcessId as a uint, so it is unboxed as uint before the
-                // cast to int; GetProcessById throws if a process exits between the query and this
-                // call, which aborts the whole kill pass.
+                // cast to int.
                 _tdoProcesses = objects.Cast<ManagementObject>()
-                    .Select(mo => Process.GetProcessById((int)(uint)mo["ProcessId"])).ToList();
+                    .Select(mo => (int)(uint)mo["ProcessId"]).ToList();
             }
             // If _tdoProcesses is not null, and it has contents, iterate over it and kill the individual processes.
             if (_tdoProcesses != null && _tdoProcesses.Count > 0)
             {
-                _tdoProcesses.ForEach(prs =>
+                _tdoProcesses.ForEach(pid =>
                 {
-                    Log("Killing " + prs.ProcessName + "[" + prs.Id + "]");
-                    // Kill runs in list order; if one Kill throws, the rest of the list is skipped
-                    // and only the message is logged.
-                    prs.Kill();
+                    // Each process is looked up and killed on its own: one that has exited since the
+                    // query, or whose Kill throws, is logged and passed over, and the rest are still killed.
+                    try
+                    {
+                        Process prs = Process.GetProcessById(pid);
+                        Log("Killing " + prs.ProcessName + "[" + prs.Id + "]");
+                        prs.Kill();
+                    } catch (Exception e)
+                    {
+                        Log(e.Message);
+                    }
                 });
             }
         } catch (Exception e)
