@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Management;
 
@@ -59,8 +60,8 @@ internal class TDOWinService : ServiceBase
     private string GenerateCommandFromCmd(string pathToCmd)
     {
         Log("Generating command for " + pathToCmd + " file.");
-        // replaces a batch variable
-        Dictionary<string, string> replace = new Dictionary<string, string>();
+        // replaces a batch variable; names are case-insensitive, as in cmd.exe
+        Dictionary<string, string> replace = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // reads all lines from passed in cmd file, so we can parse it
         string[] bat = File.ReadAllLines(pathToCmd);
         foreach(string lin in bat)
@@ -72,7 +73,8 @@ internal class TDOWinService : ServiceBase
                 int pos = 0;
                 line = line.Substring(4);
                 // Substring(4) drops "set " (4 chars), then any extra spaces are skipped; a SET
-                // line with no '=' runs past the end and throws IndexOutOfRangeException.
+                // line with no '=' sets nothing and is passed over.
+                if(line.IndexOf('=') < 0) { continue; }
                 while(line[pos] == ' ') { pos++; }
                 string key = "";
                 while(line[pos] != '=')
@@ -82,9 +84,8 @@ internal class TDOWinService : ServiceBase
                 }
                 pos++;
                 string value = line.Substring(pos).Trim();
-                // Add throws on a duplicate key, so a batch file that sets the same variable twice
-                // fails the whole parse.
-                replace.Add(key, value);
+                // A later SET of the same variable replaces its value.
+                replace[key] = value;
                 Log("Found variable " + key + " with value " + value);
             }
             else if(testText.StartsWith("java"))
@@ -92,8 +93,8 @@ internal class TDOWinService : ServiceBase
                 foreach(KeyValuePair<string, string> variable in replace)
                 {
                     // Only variables set above the java line are substituted; names are matched
-                    // case-sensitively, unlike cmd.exe.
-                    line = line.Replace("%"+variable.Key+"%", variable.Value);
+                    // whatever their case, as in cmd.exe.
+                    line = Regex.Replace(line, Regex.Escape("%"+variable.Key+"%"), m => variable.Value, RegexOptions.IgnoreCase);
                 }
                 Log("Java command parsed: " + line);
                 // Parsing stops at the first line starting with "java"; later lines are ignored.
