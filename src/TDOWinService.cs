@@ -15,7 +15,7 @@ internal class TDOWinService : ServiceBase
     const string _apiLogFile = ".\\api\\logs\\orson-api.log";
     const string _engineLogFile = ".\\engine\\logs\\orson-engine.log";
     private Process engine, api, ignite;
-    private StreamWriter engineLogWriter, apiLogWriter;
+    private TextWriter engineLogWriter, apiLogWriter;
     private Timer logFlushTimer;
     private Timer tdoStartTimer;
 
@@ -47,8 +47,12 @@ internal class TDOWinService : ServiceBase
     /// </summary>
     private void FlushLogs(object state)
     {
-        engineLogWriter.Flush();
-        apiLogWriter.Flush();
+        // A tick already under way when OnStop closes the logs flushes nothing
+        try
+        {
+            engineLogWriter.Flush();
+            apiLogWriter.Flush();
+        } catch (ObjectDisposedException) { }
     }
 
     /// <summary>
@@ -185,13 +189,21 @@ internal class TDOWinService : ServiceBase
             // Starts the engine, trimming off "java " (5 chars) from generated command.
             // As last param passes a method that formats and writes a log file, from data echoed from process.
             engine = LaunchJava(".\\engine", engineCmdGen.Substring(5),
-                (object sender, DataReceivedEventArgs e) => engineLogWriter.Write(e.Data + Environment.NewLine));
+                (object sender, DataReceivedEventArgs e) =>
+                {
+                    // Output that comes after OnStop has closed the log is dropped
+                    try { engineLogWriter.Write(e.Data + Environment.NewLine); } catch (ObjectDisposedException) { }
+                });
 
             Log("Starting API.");
             // Same as above
             string apiCmdGen = GenerateCommandFromCmd(".\\api\\run.bat");
             api = LaunchJava(".\\api", apiCmdGen.Substring(5),
-                (object sender, DataReceivedEventArgs e) => apiLogWriter.Write(e.Data + Environment.NewLine));
+                (object sender, DataReceivedEventArgs e) =>
+                {
+                    // Output that comes after OnStop has closed the log is dropped
+                    try { apiLogWriter.Write(e.Data + Environment.NewLine); } catch (ObjectDisposedException) { }
+                });
             Log("TDO Windows Service has been started.");
         } catch (Exception e)
         {
@@ -207,8 +219,9 @@ internal class TDOWinService : ServiceBase
     {
         base.OnStart(args);
         // Creates the needed StreamWriters
-        engineLogWriter = File.AppendText(_engineLogFile);
-        apiLogWriter = File.AppendText(_apiLogFile);
+        // They are synchronized, since the output handlers and the flush timer use them from several threads.
+        engineLogWriter = TextWriter.Synchronized(File.AppendText(_engineLogFile));
+        apiLogWriter = TextWriter.Synchronized(File.AppendText(_apiLogFile));
         // The timer callback FlushLogs takes null for its state because we don't need it.
         // The timer waits a second before running FlushLogs, and checks every second.
         logFlushTimer = new Timer(FlushLogs, null, 1000, 1000);
@@ -239,7 +252,7 @@ internal class TDOWinService : ServiceBase
     protected override void OnStop()
     {
         base.OnStop();
-        // Stops the flush timer before the writers it uses are closed
+        // Stops the flush timer before the writers it uses are closed; a tick already under way may still run
         if (logFlushTimer != null)
         {
             logFlushTimer.Dispose();
