@@ -268,18 +268,18 @@ internal class TDOWinService : ServiceBase
             string query = "SELECT ProcessId FROM Win32_Process WHERE Name = 'java.exe' AND CommandLine LIKE '%orson%'"
                 + " OR CommandLine LIKE '%org.apache.ignite.startup.cmdline.CommandLineStartup%'";
             // This part runs the query, and converts the retrieved PIDs to a list
-            List<int> _tdoProcesses = null;
+            List<int> _tdoProcessIds = null;
             using (ManagementObjectCollection objects = new ManagementObjectSearcher(query).Get())
             {
                 // Win32_Process reports ProcessId as a uint, so it is unboxed as uint before the
                 // cast to int.
-                _tdoProcesses = objects.Cast<ManagementObject>()
+                _tdoProcessIds = objects.Cast<ManagementObject>()
                     .Select(mo => (int)(uint)mo["ProcessId"]).ToList();
             }
-            // If _tdoProcesses is not null, and it has contents, iterate over it and kill the individual processes.
-            if (_tdoProcesses != null && _tdoProcesses.Count > 0)
+            // If _tdoProcessIds is not null, and it has contents, iterate over it and kill the individual processes.
+            if (_tdoProcessIds != null && _tdoProcessIds.Count > 0)
             {
-                _tdoProcesses.ForEach(pid =>
+                _tdoProcessIds.ForEach(pid =>
                 {
                     // Each process is looked up and killed on its own: one that has exited since the
                     // query, or whose Kill throws, is logged and passed over, and the rest are still killed.
