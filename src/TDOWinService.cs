@@ -64,7 +64,7 @@ internal class TDOWinService : ServiceBase
     private string GenerateCommandFromCmd(string pathToCmd)
     {
         Log("Generating command for " + pathToCmd + " file.");
-        // replaces a batch variable; names are case-insensitive, as in cmd.exe
+        // replaces a batch variable
         Dictionary<string, string> replace = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // reads all lines from passed in cmd file, so we can parse it
         string[] bat = File.ReadAllLines(pathToCmd);
